@@ -1,4 +1,5 @@
 using AutoPT.Domain.Geometry;
+using AutoPT.Domain.Windowing;
 
 namespace AutoPT.Application.Contracts;
 

@@ -11,6 +11,7 @@ public sealed record UpdateResult(
     Uri? DownloadUrl = null,
     string Notes = "",
     long Size = 0,
+    long PublishedAtUnix = 0,
     string Sha256 = "",
     string ArtifactSignature = "",
     string ManifestSignature = "",

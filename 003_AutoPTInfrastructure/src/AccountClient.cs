@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using AutoPT.Application.Contracts;
+using AutoPT.Domain.Account;
 
 namespace AutoPT.Infrastructure;
 

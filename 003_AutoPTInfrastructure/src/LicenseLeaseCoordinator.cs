@@ -1,4 +1,5 @@
 using AutoPT.Application.Contracts;
+using AutoPT.Domain.Account;
 
 namespace AutoPT.Infrastructure;
 

@@ -57,7 +57,7 @@ public sealed class UpdateClient : IUpdateClient, IDisposable
                 || (value.ValueKind == JsonValueKind.String && value.ValueEquals("1")));
         if (!available)
         {
-            return new UpdateResult(true, "up_to_date", false, null, null, 0, 0, string.Empty, string.Empty, string.Empty, string.Empty, "");
+            return new UpdateResult(IsSuccess: true, Message: "up_to_date", IsAvailable: false, Version: null, DownloadUrl: null, Size: 0, PublishedAtUnix: 0, Notes: string.Empty, Sha256: string.Empty, ArtifactSignature: string.Empty, ManifestSignature: string.Empty, Channel: "");
         }
 
         var result = new UpdateResult(

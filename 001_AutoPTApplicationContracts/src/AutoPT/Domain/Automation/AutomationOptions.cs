@@ -1,0 +1,3 @@
+namespace AutoPT.Domain.Automation;
+
+public sealed record AutomationOptions;

@@ -1,0 +1,7 @@
+namespace AutoPT.Domain.Settings;
+
+public enum ProductEdition
+{
+    Lite,
+    Full
+}

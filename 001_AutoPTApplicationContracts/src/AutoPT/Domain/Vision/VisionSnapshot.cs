@@ -1,0 +1,3 @@
+namespace AutoPT.Domain.Vision;
+
+public sealed record VisionSnapshot;

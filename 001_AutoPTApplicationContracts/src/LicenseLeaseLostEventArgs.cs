@@ -1,0 +1,6 @@
+namespace AutoPT.Application.Contracts;
+
+public sealed class LicenseLeaseLostEventArgs(string message) : EventArgs
+{
+    public string Message { get; } = message;
+}
