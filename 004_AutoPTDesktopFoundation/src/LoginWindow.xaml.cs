@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows.Input;
 using AutoPT.Application.Contracts;
+using AutoPT.Domain.Account;
 using AutoPT.Domain.Settings;
 using AutoPT.Infrastructure;
 

@@ -37,7 +37,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
         PreviewMode = previewMode;
 
         var automation = new EditionAutomationRuntime(
-            edition == ProductEdition.Lite ? ProductAutomationMode.Lite : ProductAutomationMode.Full,
+            edition == ProductEdition.Lite ? ProductAutomationMode.Lite : ProductAutomationMode.AI,
             aiEngine);
         Account = new AccountAutomationViewModel("AUTO PT", edition, automation, AddLog, enableLinkedPotion: !previewMode, licenseLease);
 
