@@ -15,7 +15,7 @@ namespace AutoPT.Infrastructure;
 public sealed class AccountClient : IAccountClient, IDisposable
 {
     public static readonly Uri Endpoint =
-        new Uri("https://license.example/api.php", UriKind.Absolute);
+        new Uri(Environment.GetEnvironmentVariable("AUTOPT_LICENSE_ENDPOINT") ?? "https://license.example/api.php", UriKind.Absolute);
     private readonly HttpClient httpClient;
     private readonly bool ownsClient;
     private readonly string deviceId;

@@ -15,7 +15,7 @@ namespace AutoPT.Infrastructure;
 
 public sealed class UpdateClient : IUpdateClient, IDisposable
 {
-    private static readonly Uri Endpoint = new("https://autopt.updates.example/api.php", UriKind.Absolute);
+    private static readonly Uri Endpoint = new(Environment.GetEnvironmentVariable("AUTOPT_UPDATE_ENDPOINT") ?? "https://autopt.updates.example/api.php", UriKind.Absolute);
 
     private readonly HttpClient httpClient;
     private readonly bool ownsClient;
