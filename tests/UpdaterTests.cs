@@ -55,7 +55,7 @@ public class UpdaterTests
         Assert.True(File.Exists(Path.Combine(install, "sub", "new.txt")));
         Assert.False(File.Exists(Path.Combine(install, "old.txt")));
         Assert.True(File.Exists(Path.Combine(install + ".previous", "old.txt")));
-        for (var wait = 0; wait < 100 && !File.Exists(marker); wait++) Thread.Sleep(50);
+        for (var wait = 0; wait < 100 && !(File.Exists(marker) && new FileInfo(marker).Length > 0); wait++) Thread.Sleep(50);
         Assert.Equal(install, File.ReadAllText(marker).Trim());
     }
 
