@@ -13,13 +13,18 @@ public class LicenseLeaseCoordinatorTests
     private sealed class SignedInClient(AccountResult heartbeat, TimeSpan leaseTtl) : IAccountClient
     {
         public int Heartbeats;
+        public int Logouts;
         public AccountSession? CurrentSession { get; } = new("alice", "session", "token", "device", leaseTtl, TimeSpan.FromMilliseconds(10));
         public Task<AccountResult> HeartbeatAsync(CancellationToken cancellationToken = default)
         {
             Interlocked.Increment(ref Heartbeats);
             return Task.FromResult(heartbeat);
         }
-        public Task LogoutAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task LogoutAsync(CancellationToken cancellationToken = default)
+        {
+            Interlocked.Increment(ref Logouts);
+            return Task.CompletedTask;
+        }
         public Task<AccountResult> LoginAsync(string username, string password, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<AccountResult> RegisterAsync(string username, string password, string confirmation, string licenseKey, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<AccountResult> RegisterLicenseAsync(string username, string password, string licenseKey, CancellationToken cancellationToken = default) => throw new NotSupportedException();
@@ -59,5 +64,18 @@ public class LicenseLeaseCoordinatorTests
         Assert.Equal(0, lost);
         Assert.True(lease.IsValid);
         Assert.StartsWith("Mất kết nối LIC tạm thời", lease.Status);
+    }
+
+    [Fact]
+    public async Task SecondDisposeReturnsWithoutLoggingOutAgain()
+    {
+        var client = new SignedInClient(new AccountResult(true, "ok"), TimeSpan.FromMinutes(2));
+        var lease = new LicenseLeaseCoordinator(client);
+        lease.Start();
+
+        await lease.DisposeAsync();
+        await lease.DisposeAsync();
+
+        Assert.Equal(1, client.Logouts);
     }
 }

@@ -17,6 +17,7 @@ public sealed class LicenseLeaseCoordinator
     /// 1 while valid. It is swapped atomically so LeaseLost fires at most once.
     /// </summary>
     private int valid;
+    private int disposed;
 
     public LicenseLeaseCoordinator(IAccountClient accountClient)
     {
@@ -43,7 +44,11 @@ public sealed class LicenseLeaseCoordinator
     public async ValueTask DisposeAsync()
     {
         // Stop the loop first, then log out within 5 s, then dispose the client, so logout never
-        // overlaps a heartbeat.
+        // overlaps a heartbeat. A second call returns at once.
+        if (Interlocked.Exchange(ref disposed, 1) == 1)
+        {
+            return;
+        }
         cancellation.Cancel();
         if (loop is not null)
         {
