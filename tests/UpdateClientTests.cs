@@ -121,6 +121,12 @@ public class UpdateClientTests
         Assert.Equal("updater", File.ReadAllText(prepared.UpdaterPath));
         Assert.Equal(("", 4), (prepared.PackagePath, handler.Requests.Count));
 
+        // An archive altered within its signed size is refused before anything is extracted from it.
+        files[new Uri((string)components[0]["url"]!).AbsolutePath] = Zip(("file", "LITE"));
+        using var altered = new UpdateClient(Server(manifest, files));
+        await Assert.ThrowsAsync<CryptographicException>(async () => await altered.PrepareAsync(await altered.CheckAsync("lite", new Version(2, 5, 0))));
+        Assert.DoesNotContain(Directory.EnumerateFiles(Path.Combine(TestEnvironment.DataHome, "AutoPT", "Updater"), "AutoPT-Lite-V2.exe", SearchOption.AllDirectories), path => File.ReadAllText(path) == "LITE");
+
         manifest["components"]!["files"]![0]!["size"] = 99L;
         using var tampered = new UpdateClient(Server(manifest, files));
         await Assert.ThrowsAsync<CryptographicException>(() => tampered.CheckAsync("lite", new Version(2, 5, 0)));

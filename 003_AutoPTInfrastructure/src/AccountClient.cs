@@ -69,6 +69,7 @@ public sealed class AccountClient : IAccountClient, IDisposable
             }, cancellationToken).ConfigureAwait(false);
         if (!result.IsSuccess || document is null)
         {
+            document?.Dispose();
             return result;
         }
         using (document)

@@ -219,6 +219,9 @@ public sealed class UpdateClient : IUpdateClient, IDisposable
 
             var destination = Path.Combine(staging, component.Path.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+            // The archive must match its signed size, SHA-256 and signature before anything is
+            // extracted from it.
+            UpdateSecurity.VerifySignedFile(archive, component.ArchiveSize, component.ArchiveSha256, component.ArchiveSignature);
             using (var zip = ZipFile.OpenRead(archive))
             {
                 // Exactly one entry is required; its name inside the ZIP is ignored and it is
@@ -480,7 +483,7 @@ internal static class UpdateSecurity
         }
     }
 
-    private static void VerifySignedFile(string path, long size, string sha256, string signature)
+    internal static void VerifySignedFile(string path, long size, string sha256, string signature)
     {
         if (new FileInfo(path).Length != size)
         {
