@@ -91,11 +91,12 @@ internal sealed class LocalAutomationSettingsStore : IDisposable
         }
         finally
         {
+            // Released first, so a temporary file that cannot be deleted never leaves the gate held.
+            writeGate.Release();
             if (temporary != null)
             {
                 File.Delete(temporary);
             }
-            writeGate.Release();
         }
     }
 
