@@ -45,7 +45,7 @@ public class UpdaterTests
     }
 
     [Fact]
-    public void SwapKeepsPreviousAndStartsTheNewExecutable()
+    public void SwapStartsTheNewExecutableAndDeletesThePrevious()
     {
         var (install, staging, marker) = Folders(stageExecutable: true);
 
@@ -54,7 +54,7 @@ public class UpdaterTests
         Assert.Equal(0, exitCode);
         Assert.True(File.Exists(Path.Combine(install, "sub", "new.txt")));
         Assert.False(File.Exists(Path.Combine(install, "old.txt")));
-        Assert.True(File.Exists(Path.Combine(install + ".previous", "old.txt")));
+        Assert.False(Directory.Exists(install + ".previous"));
         for (var wait = 0; wait < 100 && !(File.Exists(marker) && new FileInfo(marker).Length > 0); wait++) Thread.Sleep(50);
         Assert.Equal(install, File.ReadAllText(marker).Trim());
     }

@@ -69,9 +69,9 @@ internal static class Program
                     WorkingDirectory = installDirectory
                 });
 
-                // The backup is deleted after 10 seconds in the background; if Main returns first
-                // and the process ends, the deletion may never run.
-                _ = Task.Run(async () =>
+                // The backup is deleted after 10 seconds; Main waits for the deletion, so it runs
+                // before the process ends.
+                Task.Run(async () =>
                 {
                     await Task.Delay(TimeSpan.FromSeconds(10));
                     try
@@ -81,7 +81,7 @@ internal static class Program
                     catch
                     {
                     }
-                });
+                }).Wait();
 
                 return 0;
             }
