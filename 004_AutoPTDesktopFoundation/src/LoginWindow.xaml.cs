@@ -9,7 +9,7 @@ namespace AutoPT.Desktop.Foundation;
 
 public sealed partial class LoginWindow : INotifyPropertyChanged, IDisposable
 {
-    private readonly UpdateClient updateClient = new((System.Net.Http.HttpClient?)null);
+    private readonly UpdateClient updateClient = new();
     private readonly IAccountClient accountClient;
     private readonly ProductEdition edition;
     private UpdateResult? availableUpdate;

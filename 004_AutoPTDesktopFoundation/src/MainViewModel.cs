@@ -6,7 +6,6 @@ using AutoPT.Application.Automation;
 using AutoPT.Application.Contracts;
 using AutoPT.Domain.Settings;
 using AutoPT.Infrastructure;
-using NetworkHttpClient = System.Net.Http.HttpClient;
 using System.ComponentModel;
 
 namespace AutoPT.Desktop.Foundation;
@@ -15,7 +14,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
     private readonly ProductEdition edition;
     private readonly ILicenseLease? licenseLease;
-    private readonly UpdateClient updateClient = new((NetworkHttpClient?)null);
+    private readonly UpdateClient updateClient = new();
     private UpdateResult? availableUpdate;
     private bool isCheckingUpdate;
 
@@ -146,7 +145,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
         // throws, the running session is left untouched. Automation stops before the lease is
         // disposed, and both happen before the updater starts and the app shuts down.
         if (Account.IsRunning) await Account.StopForUpdateAsync();
-        if (licenseLease is not null) await ((IAsyncDisposable)licenseLease).DisposeAsync();
+        if (licenseLease is not null) await licenseLease.DisposeAsync();
         UpdateClient.LaunchUpdater(prepared);
         System.Windows.Application.Current.Shutdown();
     }

@@ -12,7 +12,7 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
         // Registered first so later startup failures are reported.
         DesktopCrashReporter.Register(this);
-        var accounts = new AccountClient((System.Net.Http.HttpClient?)null, null);
+        var accounts = new AccountClient();
         var loginWindow = new LoginWindow(accounts, Domain.Settings.ProductEdition.Lite);
         // Cancelled sign-in exits before any lease is taken.
         if (loginWindow.ShowDialog() != true) { Shutdown(); return; }
