@@ -228,7 +228,7 @@ public sealed class AccountClient : IAccountClient, IDisposable
     /// The parsed object is returned only with a result built from it, and the caller must dispose
     /// it. On rate limit, HTTP error, non-JSON body or network failure it is null.
     /// </summary>
-    private async Task<(AccountResult Result, JsonDocument? Session)> PostDocumentAsync(
+    private async Task<(AccountResult Result, JsonDocument? Document)> PostDocumentAsync(
         string action,
         IEnumerable<(string Name, string Value)> fields,
         CancellationToken cancellationToken)
@@ -356,13 +356,13 @@ public sealed class AccountClient : IAccountClient, IDisposable
         // Only JSON true counts as success; "true" as a string or 1 is a failure.
         bool ok = root.TryGetProperty("ok", out JsonElement okValue) &&
                   okValue.ValueKind == JsonValueKind.True;
-        string? message = root.TryGetProperty("message", out JsonElement m) &&
-                          m.ValueKind == JsonValueKind.String
-            ? m.GetString()
+        string? message = root.TryGetProperty("message", out JsonElement messageValue) &&
+                          messageValue.ValueKind == JsonValueKind.String
+            ? messageValue.GetString()
             : null;
-        string code = root.TryGetProperty("code", out JsonElement c) &&
-                      c.ValueKind == JsonValueKind.String
-            ? c.GetString() ?? string.Empty
+        string code = root.TryGetProperty("code", out JsonElement codeValue) &&
+                      codeValue.ValueKind == JsonValueKind.String
+            ? codeValue.GetString() ?? string.Empty
             : string.Empty;
         return new AccountResult(ok, message ?? (ok ? "Thành công." : "Thất bại."),
             Code: code);
