@@ -1,7 +1,7 @@
 // Stand-in: the update server's signing side. It builds the manifest the update stand-in serves
-// and signs it with update_private_key.pem (RSA-PSS, SHA-256), the pair of the key that 003
-// embeds. Keys are written in ordinal order, compact, with the relaxed encoder, the exact bytes
-// that UpdateSecurity verifies.
+// and signs it with update_private_key.pem (RSA-PSS, SHA-256), the pair of the key that
+// AutoPT.Infrastructure embeds. Keys are written in ordinal order, compact, with the relaxed
+// encoder, the exact bytes that UpdateSecurity verifies.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
